@@ -1,0 +1,10 @@
+using System.ComponentModel;
+
+namespace AtmelAPI.Common
+{
+    public enum Format
+    {
+        [Description("bin")]
+        BIN = 0
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace TelteVex.Views.Forms;
+
+/// <summary>
+/// Interaction logic for BoardSelectionForm.xaml
+/// </summary>
+public partial class BoardSelectionForm : Window
+{
+    public BoardSelectionForm()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace TelteVex.Views.Pages;
+
+public partial class ErrorPage : Window
+{
+    public ErrorPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,8 @@
+namespace SerialLibrary;
+
+public class SemaphoreAcquisitionException : Exception  
+{  
+	public SemaphoreAcquisitionException(string message = "") : base(message) 
+	{  
+	}  
+}  
