@@ -1,6 +1,5 @@
 using CRCLibrary;
 using ExtensionsLibrary;
-using ProtocolsLibrary.MIDALOR.MIDALORVersion2;
 using ProtocolsLibrary.Reporter;
 using SerialLibrary;
 using System;
