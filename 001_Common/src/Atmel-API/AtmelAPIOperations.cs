@@ -17,7 +17,7 @@ namespace AtmelAPI
             }
         }
 
-        public static void FlashBinary(string binaryFilePath, Tool tool, Interface physicalInterface, ChipType chipType, Format format, int hexOffset)
+        public static void FlashBinary(string binaryFilePath, Tool tool, Interface physicalInterface, ChipType chipType, Format format, int hexOffset = 0)
         {
             int exitCode = ProcessLibrary.SimulateCMDCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} program --format {format.GetDescription()} -o 0x{hexOffset} -f \"{binaryFilePath}\"");
 

@@ -5,6 +5,8 @@ namespace AtmelAPI.Common
     public enum Format
     {
         [Description("bin")]
-        BIN = 0
+        BIN = 0,
+        [Description("hex")]
+        Hex = 1
     }
 }

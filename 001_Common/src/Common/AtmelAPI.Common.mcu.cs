@@ -12,5 +12,9 @@ namespace AtmelAPI.Common
         ATSAMD51J18A = 2,
         [Description("ATSAME51J18A")]
         ATSAME51J18A = 3,
+        [Description("ATSAMD51J19A")]
+        ATSAMD51J19A = 4,
+        [Description("ATSAMC21N18A")]
+        ATSAMC21N18A = 5,
     }   
 }

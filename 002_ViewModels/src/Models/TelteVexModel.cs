@@ -114,8 +114,8 @@ namespace TelteVex.Models
                     programFusePath = _fileService.ProgramATSMAE54PFusesHexFilePath;
                     completeFusePath = _fileService.CompleteATSMAE54PFusesHexFilePath;
                     break;
-                case ChipType.ATSAMED51J18A:
-                case ChipType.ATSAMED51J19A:
+                case ChipType.ATSAMD51J18A:
+                case ChipType.ATSAMD51J19A:
                     programFusePath = _fileService.ProgramATSAMED51JFusesHexFilePath;
                     completeFusePath = _fileService.CompleteATSAMED51JFusesHexFilePath;
                     break;
@@ -175,8 +175,8 @@ namespace TelteVex.Models
                 case HardwareID.SAMD51v2:
                 case HardwareID.SAMD51v3:
                 case HardwareID.SAMD51v4:
-                    chipTypesID.Add(ChipType.ATSAMED51J18A);
-                    chipTypesID.Add(ChipType.ATSAMED51J19A);
+                    chipTypesID.Add(ChipType.ATSAMD51J18A);
+                    chipTypesID.Add(ChipType.ATSAMD51J19A);
                     break;
                 default:
                     throw new Exception("Could not map hardware ID to chip type");

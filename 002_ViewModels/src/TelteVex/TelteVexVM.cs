@@ -323,8 +323,8 @@ namespace TelteVex.ViewModels
 
             _usbActionGUIDs =
                 [
-                    SerialOperations.RegisterSerialEvent(SerialEventType.SerialDeviceConnected, SetConnectionData),
-                    SerialOperations.RegisterSerialEvent(SerialEventType.SerialDeviceDisconnected, SetConnectionData)
+                    SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, SetConnectionData),
+                    SerialOperations.RegisterSerialEvent(SerialEventType.DeviceDisconnected, SetConnectionData)
                 ];
 
             SetTheme();
@@ -342,7 +342,7 @@ namespace TelteVex.ViewModels
         }
         private async Task SetConnectionData()
         {
-            MIDALORConnectionData? connectionData = await _model.GetConnectionData();
+            MIDALORConnectionData connectionData = await _model.GetConnectionData();
 
             ModelFullName = connectionData.ModelFullName ?? string.Empty;
             ProtocolVersion = connectionData.ProtocolVersion;
@@ -657,7 +657,7 @@ namespace TelteVex.ViewModels
                 IsOperationInProgress = true;
                 BoardSelectionFormVM boardSelectionVM = new BoardSelectionFormVM();
                 var hardwareID = _viewService.ShowView(boardSelectionVM);
-                if (hardwareID != HardwareID.UNUSED)
+                if (hardwareID != HardwareID.Invalid)
                 {
                     _model.ATMELFlashBootloader(hardwareID);
                 }
@@ -689,7 +689,7 @@ namespace TelteVex.ViewModels
                 IsOperationInProgress = true;
                 BoardSelectionFormVM boardSelectionVM = new BoardSelectionFormVM();
                 var hardwareID = _viewService.ShowView(boardSelectionVM);
-                if (hardwareID != HardwareID.UNUSED)
+                if (hardwareID != HardwareID.Invalid)
                 {
                     _model.ATMELFlashBootloader(hardwareID);
                     await Task.Delay(10000);
@@ -754,7 +754,7 @@ namespace TelteVex.ViewModels
                 IsOperationInProgress = true;
                 BoardSelectionFormVM boardSelectionVM = new BoardSelectionFormVM();
                 var hardwareID = _viewService.ShowView(boardSelectionVM);
-                if (hardwareID != HardwareID.UNUSED)
+                if (hardwareID != HardwareID.Invalid)
                 {
                     _model.ATMELEraseChip(hardwareID);
                 }

@@ -53,7 +53,7 @@ public class BoardSelectionFormVM : BaseVM
         }
 
         HardwareID selectedBoard = SelectedBoardVM.GetModel();
-        if (selectedBoard == HardwareID.None)
+        if (selectedBoard == HardwareID.Invalid)
         {
             AddError(nameof(SelectedBoardVM), "Cannot choose selected board");
         }

@@ -27,7 +27,7 @@ namespace TelteVex.Infrastructure.Services.VMLayer
 
             return view.DialogResult == true
                 ? viewModel.GetValue()
-                : HardwareID.NONE;
+                : HardwareID.Invalid;
         }
 
         public bool ShowView(FlashWarningFormVM viewModel, bool showAsDialog = true)

@@ -69,6 +69,30 @@ namespace ProtocolsLibrary.MIDALOR
 
         [Description("1M FSC (A)")]
         ID190879_A = 6,
+
+        [Description("SAME54")]
+        SAME54 = 7,
+
+        [Description("SAMD51")]
+        SAMD51 = 8,
+
+        [Description("SAMC21")]
+        SAMC21 = 9,
+
+        [Description("SAMD51 v2")]
+        SAMD51v2 = 10,
+
+        [Description("SAMD51 v3")]
+        SAMD51v3 = 11,
+
+        [Description("SAMD51 v4")]
+        SAMD51v4 = 12,
+
+        [Description("ATACM v1.0")]
+        ATACMv10 = 13,
+
+        [Description("ATACM v2.0")]
+        ATACMv20 = 14,
     }
 
     public enum ModelID : byte
@@ -119,6 +143,9 @@ namespace ProtocolsLibrary.MIDALOR
 
         [Description("FSC-120-B")]
         IDFSC120B = 47,
+
+        [Description("Always Integrated Based ATACM Robot Controller")]
+        ALWAYS_INTEGRATED_BASED_ATACM_ROBOT_CONTROLLER = 48,
 
         [Description("OBVATO-CD2-RIO")]
         IDJCCD2RIO = 100

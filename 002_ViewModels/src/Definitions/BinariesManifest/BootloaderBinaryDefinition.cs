@@ -1,0 +1,13 @@
+using ProtocolsLibrary.MIDALOR;
+
+namespace TelteVex.Definitions.BinariesManifest
+{
+    public class BootloaderBinaryDefinition
+    {
+        public string FileName { get; set; } = string.Empty;
+        public ushort CRC { get; set; }
+        public HardwareID HardwareID { get; set; }
+        public BootloaderModelID ModelID { get; set; }
+        public (int Major, int Minor) Version { get; set; }
+    }
+}
