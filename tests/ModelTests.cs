@@ -1,4 +1,6 @@
 using CRCLibrary;
+using MIDALORBoard;
+using ProtocolsLibrary.MIDALOR;
 using ProtocolsLibrary.MIDALOR.Implementation;
 using TelteVex.Definitions.BinariesManifest;
 using TelteVex.Infrastructure.Services.MultiLayer;
@@ -15,6 +17,7 @@ public class ModelTests
         byte[] image = TestBinaries.Image(0x2100, 1);
         TestBinaries.WriteFile("Firmware", "changed.bin", image);
         TestBinaries.WriteFile("Bootloader", "changed.bin", image);
+        using Board board = new(2, BinaryType.FirmwareAppCode);
         TelteVexModel model = new(new FileService(), new MIDALORLibrary(), new CRCOperations());
         ushort otherCRC = (ushort)(TestBinaries.CRC(image) + 1);
 
@@ -25,5 +28,7 @@ public class ModelTests
 
         Assert.Equal("Invalid CRC. Cannot update firmware", firmwareError.Message);
         Assert.Equal("Invalid CRC. Cannot update bootloader", bootloaderError.Message);
+        Assert.Empty(board.Firmware);
+        Assert.Empty(board.Bootloader);
     }
 }
