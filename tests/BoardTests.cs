@@ -33,13 +33,15 @@ public class BoardTests
         Assert.Equal(BinaryType.FirmwareAppCode, connectionData.RunningBinaryType);
     }
 
-    [Fact]
-    public async Task UpdateFirmwareFromTheManifestOnABoardRunningFirmware()
+    [Theory]
+    [InlineData(2)]
+    [InlineData(3)]
+    public async Task UpdateFirmwareFromTheManifestOnABoardRunningFirmware(int protocolVersion)
     {
         byte[] image = TestBinaries.Image(1000, 2);
         TestBinaries.WriteFile("Firmware", "FSC-120-B_1_06.bin", image);
         TestBinaries.WriteManifest(TestBinaries.Entry("FSC-120-B_1_06.bin", TestBinaries.CRC(image), "SAME54", "IDFSC120B", 1, 6));
-        using Board board = new(2, BinaryType.FirmwareAppCode);
+        using Board board = new(protocolVersion, BinaryType.FirmwareAppCode);
         FileService fileService = new();
         TelteVexModel model = new(fileService, new MIDALORLibrary(), new CRCOperations());
         List<ProgressReport> reports = new();

@@ -378,6 +378,156 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     }
                     #endregion Verify & Protect Written Flash Memory
                 }
+
+                if (connection.ProtocolVersion == 3)
+                {
+                    #region Send Flash Definitions Data
+
+                    MIDALORVersion3.Packet firmwareHeaderPacket = new MIDALORVersion3.Packet()
+                    {
+                        PacketType = PacketType.WriteAppDef,
+                        ProtocolVersion = 3
+                    };
+
+                    MIDALORVersion3.FirmwareHeader firmwareHeader = new MIDALORVersion3.FirmwareHeader()
+                    {
+                        HeaderVersion = 1,
+                        Future1 = 0,
+                        Future2 = 0,
+                        Future3 = 0,
+                        AppFirmwareFlashAddress = flashStartAddress,
+                        AppFirmwareSize = Convert.ToUInt32(flashSize),
+                        AppFirmwareCRC = binaryCRC,
+                    };
+
+                    firmwareHeader.HeaderCRC = _CRCOperationsLibrary.CRC16Reversed(firmwareHeader.ToBytes().Take(14).ToArray());
+
+                    firmwareHeader.ToBytes().CopyTo(firmwareHeaderPacket.Data, 0);
+
+                    firmwareHeaderPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(firmwareHeaderPacket.ToBytes().Take(62).ToArray());
+
+                    progressReporter?.Report("Writing Header", 4);
+
+                    MIDALORVersion3.Packet writeHeaderPacket = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, firmwareHeaderPacket.ToBytes(), MIDALORConnection.PacketTimeout);
+
+                    if (writeHeaderPacket.CRC != firmwareHeaderPacket.CRC)
+                    {
+                        throw new Exception("Header sent did not match header received");
+                    }
+
+                    #endregion Send Flash Definitions Data
+
+                    #region Erase Flash Memory
+
+                    progressReporter?.Report("Starting Firmware Update, Erasing Flash", 5);
+
+                    MIDALORVersion3.Packet eraseFlashPacket = new MIDALORVersion3.Packet
+                    {
+                        PacketType = PacketType.EraseApp,
+                        ProtocolVersion = 3,
+                    };
+
+                    eraseFlashPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(eraseFlashPacket.ToBytes().Take(62).ToArray());
+
+                    MIDALORVersion3.Packet flashErasePacket = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, eraseFlashPacket.ToBytes(), 8000);
+
+                    if (flashErasePacket.CRC != eraseFlashPacket.CRC)
+                    {
+                        throw new Exception("Failed to erase flash");
+                    }
+
+                    #endregion Erase Flash Memory
+
+                    #region Write Binary to Flash
+
+                    progressReporter?.Report("Writing Binary to Flash", 6);
+
+                    int totalPackets = flashSize / binaryBytesPerPacket;
+                    int lastPacketSize = binaryBytesPerPacket;
+
+                    if (flashSize % binaryBytesPerPacket > 0)
+                    {
+                        lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                        totalPackets++;
+                    }
+
+                    //Write as much flash as you want to the controller, this is managed in settings.h PARTITION_1_SIZE
+                    MIDALORVersion3.Packet writeToFlashPacket = new MIDALORVersion3.Packet
+                    {
+                        PacketType = PacketType.WriteFlashBuf,
+                        ProtocolVersion = 3,
+                        CRC = 0
+                    };
+
+                    for (int packetNumber = 1; packetNumber <= totalPackets; packetNumber++)
+                    {
+                        //Because we need it to fill bytes 4 - 54
+                        Array.Fill(writeToFlashPacket.Data, (byte)255);
+
+                        //My breakout is 48 bytes, just do it more often if we need too
+                        byte[] offsetAddress = BitConverter.GetBytes(
+                            flashStartAddress +
+                            Convert.ToUInt32(binaryBytesPerPacket * (packetNumber - 1)));
+
+                        writeToFlashPacket.Data[0] = offsetAddress[0];
+                        writeToFlashPacket.Data[1] = offsetAddress[1];
+                        writeToFlashPacket.Data[2] = offsetAddress[2];
+                        writeToFlashPacket.Data[3] = offsetAddress[3];
+
+                        writeToFlashPacket.Data[4] = Convert.ToByte(binaryBytesPerPacket);
+
+                        if (packetNumber == totalPackets)
+                        {
+                            Buffer.BlockCopy(binaryBytes
+                                , binaryBytesPerPacket * (packetNumber - 1)
+                                , writeToFlashPacket.Data
+                                , dstOffset: 5 //(4 byte offset address + 1 byte length = 5 bytes)
+                                , count: lastPacketSize);
+                        }
+                        else
+                        {
+                            Buffer.BlockCopy(binaryBytes
+                                , binaryBytesPerPacket * (packetNumber - 1)
+                                , writeToFlashPacket.Data
+                                , dstOffset: 5
+                                , count: binaryBytesPerPacket);
+                        }
+
+                        writeToFlashPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(writeToFlashPacket.ToBytes().Take(62).ToArray());
+
+                        await SerialOperations.Send(connection.Port!, writeToFlashPacket.ToBytes(), MIDALORConnection.PacketTimeout);
+
+                        progressReporter?.Report("Writing Binary to Flash", 7 + packetNumber);
+                    }
+
+                    #endregion Write Binary to Flash
+
+                    #region Verify & Protect Written Flash Memory
+
+                    progressReporter?.Report("Verifying Firmware", 8 + Convert.ToDouble(totalPackets));
+
+                    MIDALORVersion3.Packet verifyFirmwarePacket = new MIDALORVersion3.Packet
+                    {
+                        PacketType = PacketType.VerifyApp,
+                        ProtocolVersion = 3,
+                    };
+
+                    verifyFirmwarePacket.CRC = _CRCOperationsLibrary.CRC16Reversed(verifyFirmwarePacket.ToBytes().Take(62).ToArray());
+
+                    MIDALORVersion3.Packet verifyFirmwarePacketResponse = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, verifyFirmwarePacket.ToBytes(), MIDALORConnection.PacketTimeout);
+
+                    MIDALORVersion3.VerifyBootloaderResponse verifyFirmwareData = verifyFirmwarePacketResponse.Data.ToStrucure<MIDALORVersion3.VerifyBootloaderResponse>();
+
+                    if (verifyFirmwareData.CalcCRC == binaryCRC)
+                    {
+                        progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                    }
+                    else
+                    {
+                        throw new Exception("Controller firmware CRC did not match firmware flashed CRC");
+                    }
+                    #endregion Verify & Protect Written Flash Memory
+                }
             }, connection.Port!);
         }
 
