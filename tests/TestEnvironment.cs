@@ -9,5 +9,8 @@ internal static class TestEnvironment
     internal static void Initialize()
     {
         Environment.SetEnvironmentVariable("WMI_DEVICES", Path.Combine(Path.GetTempPath(), $"teltevex-tests-{Environment.ProcessId}"));
+
+        // AtmelAPI runs the atprogram stand-in
+        Environment.SetEnvironmentVariable("ATPROGRAM", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/atprogram/atprogram")));
     }
 }

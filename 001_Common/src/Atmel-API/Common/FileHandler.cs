@@ -4,7 +4,7 @@ namespace AtmelAPI.Common
     {
         internal static string AtmelExecutablePath
         {
-            get => @"""C:\Program Files (x86)\Atmel\Studio\7.0\atbackend\atprogram.exe""";
+            get => Environment.GetEnvironmentVariable("ATPROGRAM") ?? @"""C:\Program Files (x86)\Atmel\Studio\7.0\atbackend\atprogram.exe""";
         }
     }
 }
