@@ -338,7 +338,17 @@ namespace TelteVex.ViewModels
         #region Async methods
         private async void InitalizeAsync()
         {
-            await SetConnectionData();
+            try
+            {
+                await SetConnectionData();
+            }
+            catch (Exception ex)
+            {
+                _viewService.ShowView(new ErrorPageVM(
+                    "Connection Error",
+                    "An error occurred connecting to controller",
+                    ex));
+            }
         }
         private async Task SetConnectionData()
         {
@@ -558,7 +568,7 @@ namespace TelteVex.ViewModels
                 MIDALORConnectionData connectionData = await _model.GetConnectionData();
                 BootloaderBinaryDefinition bootloader = _fileService.BinariesManifest.BootloaderBinaries
                     .Where(firmware => firmware.ModelID == connectionData.BootloaderModelID)
-                    .Where(firmware => firmware.HardwareID == connectionData.FirmwareHardwareID)
+                    .Where(firmware => firmware.HardwareID == connectionData.BootloaderHardwareID)
                     .OrderByDescending(firmware => firmware.Version.Major)
                     .ThenByDescending(firmware => firmware.Version.Minor)
                     .First();
@@ -721,7 +731,7 @@ namespace TelteVex.ViewModels
                     
                     BootloaderBinaryDefinition bootloader = _fileService.BinariesManifest.BootloaderBinaries
                     .Where(firmware => firmware.ModelID == connectionData.BootloaderModelID)
-                    .Where(firmware => firmware.HardwareID == connectionData.FirmwareHardwareID)
+                    .Where(firmware => firmware.HardwareID == connectionData.BootloaderHardwareID)
                     .OrderByDescending(firmware => firmware.Version.Major)
                     .ThenByDescending(firmware => firmware.Version.Minor)
                     .First();
