@@ -128,6 +128,12 @@ public class BoardTests
     {
         TaskCompletionSource connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
         TaskCompletionSource disconnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        Guid? registeredWhileProcessing = null;
+        Guid registeringGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () =>
+        {
+            registeredWhileProcessing ??= SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () => Task.CompletedTask);
+            return Task.CompletedTask;
+        });
         Guid connectedGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceConnected, () => Task.FromResult(connected.TrySetResult()));
         Guid disconnectedGuid = SerialOperations.RegisterSerialEvent(SerialEventType.DeviceDisconnected, () => Task.FromResult(disconnected.TrySetResult()));
 
@@ -142,6 +148,8 @@ public class BoardTests
         }
         finally
         {
+            SerialOperations.UnregisterSerialEvent(registeringGuid);
+            SerialOperations.UnregisterSerialEvent(registeredWhileProcessing ?? Guid.Empty);
             SerialOperations.UnregisterSerialEvent(connectedGuid);
             SerialOperations.UnregisterSerialEvent(disconnectedGuid);
         }

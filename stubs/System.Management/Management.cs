@@ -1,7 +1,7 @@
 // Stand-in for WMI (System.Management) off Windows, with only what SerialLibrary calls.
 // Its devices are files in one folder (WMI_DEVICES, else wmi-devices in the temp folder), each holding
 // "DeviceID=<port path>" and "PNPDeviceID=<PnP device ID>" lines; a file's creation is a device arrival
-// (EventType 2) and its deletion a removal (EventType 3).
+// (EventType 2) and its deletion a removal (EventType 3). Only the event watcher holds anything to dispose.
 using System.Collections;
 
 namespace System.Management;
@@ -94,7 +94,7 @@ public class PropertyDataCollection
 	public PropertyData this[string propertyName] => new(_properties.GetValueOrDefault(propertyName));
 }
 
-public class ManagementBaseObject
+public class ManagementBaseObject : IDisposable
 {
 	private readonly Dictionary<string, object?> _properties;
 
@@ -106,6 +106,10 @@ public class ManagementBaseObject
 	public PropertyDataCollection Properties => new(_properties);
 
 	public object? this[string propertyName] => _properties.GetValueOrDefault(propertyName);
+
+	public void Dispose()
+	{
+	}
 }
 
 public class ManagementObject : ManagementBaseObject
@@ -115,7 +119,7 @@ public class ManagementObject : ManagementBaseObject
 	}
 }
 
-public class ManagementObjectCollection : IEnumerable
+public class ManagementObjectCollection : IEnumerable, IDisposable
 {
 	private readonly List<ManagementObject> _objects;
 
@@ -128,9 +132,13 @@ public class ManagementObjectCollection : IEnumerable
 	{
 		return _objects.GetEnumerator();
 	}
+
+	public void Dispose()
+	{
+	}
 }
 
-public class ManagementObjectSearcher
+public class ManagementObjectSearcher : IDisposable
 {
 	public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query, EnumerationOptions options)
 	{
@@ -139,6 +147,10 @@ public class ManagementObjectSearcher
 	public ManagementObjectCollection Get()
 	{
 		return new ManagementObjectCollection(Devices.Read());
+	}
+
+	public void Dispose()
+	{
 	}
 }
 
@@ -154,7 +166,7 @@ public class EventArrivedEventArgs : EventArgs
 
 public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
-public class ManagementEventWatcher
+public class ManagementEventWatcher : IDisposable
 {
 	private FileSystemWatcher? _watcher;
 
@@ -176,5 +188,10 @@ public class ManagementEventWatcher
 	{
 		_watcher?.Dispose();
 		_watcher = null;
+	}
+
+	public void Dispose()
+	{
+		Stop();
 	}
 }

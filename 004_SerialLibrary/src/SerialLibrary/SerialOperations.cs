@@ -1,6 +1,7 @@
 using ExtensionsLibrary;
 using SerialLibrary.Port.Implementations;
 using SerialLibrary.Port.Interfaces;
+using System.Collections.Concurrent;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -15,9 +16,9 @@ public static class SerialOperations
 
 	private static readonly SemaphoreSlim _eventProcessingSemaphore = new(1, 1);
 
-	private static Dictionary<Guid, Func<Task>> _connectedActionsByGuid;
+	private static ConcurrentDictionary<Guid, Func<Task>> _connectedActionsByGuid = new();
 
-	private static Dictionary<Guid, Func<Task>> _disconnectedActionsByGuid;
+	private static ConcurrentDictionary<Guid, Func<Task>> _disconnectedActionsByGuid = new();
 
 	private static SerialEventType _lastProcessedEvent;
 
@@ -127,9 +128,9 @@ public static class SerialOperations
 		options.Timeout = TimeSpan.FromSeconds(1);
 		options.ReturnImmediately = false;
 
-		ManagementObjectSearcher searcher = new(managementScope, objectQuery, options);
+		using ManagementObjectSearcher searcher = new(managementScope, objectQuery, options);
 
-		ManagementObjectCollection deviceCollection = searcher.Get();
+		using ManagementObjectCollection deviceCollection = searcher.Get();
 
 
 		foreach (ManagementObject device in deviceCollection)
@@ -152,6 +153,10 @@ public static class SerialOperations
 			}
 			catch (Exception)
 			{
+			}
+			finally
+			{
+				device.Dispose();
 			}
 		}
 
@@ -176,22 +181,25 @@ public static class SerialOperations
 		options.Timeout = TimeSpan.FromSeconds(1);
 		options.ReturnImmediately = false;
 
-		ManagementObjectSearcher searcher = new(managementScope, objectQuery, options);
+		using ManagementObjectSearcher searcher = new(managementScope, objectQuery, options);
 
-		ManagementObjectCollection deviceCollection = searcher.Get();
+		using ManagementObjectCollection deviceCollection = searcher.Get();
 
 		foreach (ManagementObject device in deviceCollection.Cast<ManagementObject>())
 		{
-			var pnp_PID = Regex.Match(device["PNPDeviceID"]?.ToString() ?? string.Empty, @"PID_([^\\]+)");
-
-			if (pnp_PID.Success)
+			using (device)
 			{
-				string matchingPid = pnp_PID.Groups[1].Value;
+				var pnp_PID = Regex.Match(device["PNPDeviceID"]?.ToString() ?? string.Empty, @"PID_([^\\]+)");
 
-				if (matchingPid == pid)
+				if (pnp_PID.Success)
 				{
-					portFound = true;
-					break;
+					string matchingPid = pnp_PID.Groups[1].Value;
+
+					if (matchingPid == pid)
+					{
+						portFound = true;
+						break;
+					}
 				}
 			}
 		}
@@ -330,8 +338,8 @@ public static class SerialOperations
 
 			_usbEventWatcher.Query = new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent");
 
-			_disconnectedActionsByGuid = new Dictionary<Guid, Func<Task>>();
-			_connectedActionsByGuid = new Dictionary<Guid, Func<Task>>();
+			_disconnectedActionsByGuid = new ConcurrentDictionary<Guid, Func<Task>>();
+			_connectedActionsByGuid = new ConcurrentDictionary<Guid, Func<Task>>();
 
 			_usbEventWatcher.EventArrived += (sender, e) =>
 			{
@@ -347,13 +355,13 @@ public static class SerialOperations
 		{
 			guid = Guid.NewGuid();
 
-			_disconnectedActionsByGuid.Add(guid, deviceEvent);
+			_disconnectedActionsByGuid.TryAdd(guid, deviceEvent);
 		}
 		else if (eventType == SerialEventType.DeviceConnected)
 		{
 			guid = Guid.NewGuid();
 
-			_connectedActionsByGuid.Add(guid, deviceEvent);
+			_connectedActionsByGuid.TryAdd(guid, deviceEvent);
 		}
 
 		return guid;
@@ -366,17 +374,19 @@ public static class SerialOperations
 	{
 		lock (_connectedActionsByGuid)
 		{
-			_connectedActionsByGuid.Remove(guid);
+			_connectedActionsByGuid.TryRemove(guid, out _);
 		}
 
 		lock (_disconnectedActionsByGuid)
 		{
-			_disconnectedActionsByGuid.Remove(guid);
+			_disconnectedActionsByGuid.TryRemove(guid, out _);
 		}
 
 		if (_connectedActionsByGuid.Count == 0 && _disconnectedActionsByGuid.Count == 0)
 		{
-			_usbEventWatcher.Stop();
+			_usbEventWatcher?.Stop();
+
+			_usbEventWatcher?.Dispose();
 
 			_usbEventWatcher = null;
 		}
