@@ -165,5 +165,9 @@ public class BoardTests
 
         Exception error = await Assert.ThrowsAsync<Exception>(model.RebootIntoFirmwareMode);
         Assert.Equal("Could not establish a connection", error.Message);
+
+        string path = TestBinaries.WriteFile("Custom", "firmware.bin", TestBinaries.Image(500, 6));
+        error = await Assert.ThrowsAsync<Exception>(() => model.WriteFirmware(path, new ProgressReporter(_ => { })));
+        Assert.Equal("Could not establish a connection", error.Message);
     }
 }

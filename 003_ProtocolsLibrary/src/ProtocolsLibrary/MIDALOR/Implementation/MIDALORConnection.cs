@@ -73,7 +73,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         };
                         var response = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(Port, requestPacket.ToBytes(), PacketTimeout);
                         var responseStructure = response.Data.ToStrucure<MIDALORVersion2.IDResponse>();
-                        if (responsePacket.Length == 64)
+                        if (response.CRC == _CRCLibrary.CRC16Reversed(response.ToBytes().Take(62).ToArray()))
                         {   // Version 2
                             ModelFullName = responseStructure.ModelIDString.ToNullTerminatedString();
                             FirmwareVersion = (responseStructure.AppModelMajorVersion, responseStructure.AppModelMinorVersion);
@@ -102,7 +102,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         };
                         var response = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(Port, requestPacket.ToBytes(), PacketTimeout);
 
-                        if (responsePacket.Length == 64)
+                        if (response.CRC == _CRCLibrary.CRC16Reversed(response.ToBytes().Take(62).ToArray()))
                         {   // Version 3
                             var responseStructure = response.Data.ToStrucure<MIDALORVersion3.IDResponse>();
                             ModelFullName = responseStructure.ModelIDString.ToNullTerminatedString();
@@ -120,6 +120,10 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         {
                             throw new Exception("Full packet not received or no packet at all");
                         }
+                    }
+                    else
+                    {
+                        throw new Exception("Protocol version not supported");
                     }
 
                     return true;

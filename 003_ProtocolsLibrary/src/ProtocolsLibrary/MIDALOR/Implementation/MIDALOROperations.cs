@@ -135,7 +135,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     attemptsLeft--;
                 } while (attemptsLeft > 0 && (reconnectConnection.RunningBinaryType != BinaryType.FirmwareAppCode && reconnectConnection.RunningBinaryType != BinaryType.DemoFirmwareAppCode));
 
-                if (attemptsLeft == 0)
+                if (reconnectConnection.RunningBinaryType != BinaryType.FirmwareAppCode && reconnectConnection.RunningBinaryType != BinaryType.DemoFirmwareAppCode)
                 {
                     throw new TimeoutException("Firmware reboot took to long to respond");
                 }
@@ -194,7 +194,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     attemptsLeft--;
                 } while (attemptsLeft > 0 && reconnectConnection.RunningBinaryType != BinaryType.Bootloader);
 
-                if (attemptsLeft == 0)
+                if (reconnectConnection.RunningBinaryType != BinaryType.Bootloader)
                 {
                     throw new TimeoutException("Bootloader reboot took to long to respond");
                 }
@@ -208,6 +208,11 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
         private async Task InternalWriteFirmware(IEnumerable<byte> firmwareBytes, ProgressReporter? progressReporter)
         {
             MIDALORConnection connection = await InternalCreateConnection();
+
+            if (!connection.IsValid)
+            {
+                throw new Exception("Could not establish a connection");
+            }
 
             await SerialOperations.RunIO(async () =>
             {
