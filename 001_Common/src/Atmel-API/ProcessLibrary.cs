@@ -14,7 +14,7 @@ namespace AtmelAPI
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            Process process = new Process()
+            using Process process = new Process()
             {
                 StartInfo = processStartInfo
             };
