@@ -108,7 +108,7 @@ public sealed class Board : IDisposable
 
     private byte[]? Answer(byte[] request)
     {
-        MIDALORVersion2.Packet packet = request.ToStrucure<MIDALORVersion2.Packet>();
+        MIDALORVersion2.Packet packet = request.ToStructure<MIDALORVersion2.Packet>();
         bool isInBootloader = RunningBinaryType == BinaryType.Bootloader;
 
         switch (packet.PacketType)
@@ -128,7 +128,7 @@ public sealed class Board : IDisposable
                 return null;
 
             case PacketType.WriteAppDef when isInBootloader:
-                _firmwareHeader = packet.Data.ToStrucure<MIDALORVersion2.FirmwareHeader>();
+                _firmwareHeader = packet.Data.ToStructure<MIDALORVersion2.FirmwareHeader>();
                 Firmware = new byte[_firmwareHeader.AppFirmwareSize];
                 return request;
 
@@ -147,7 +147,7 @@ public sealed class Board : IDisposable
                 }.ToBytes());
 
             case PacketType.WriteBootloaderDef when !isInBootloader:
-                _bootloaderHeader = packet.Data.ToStrucure<MIDALORVersion2.BootloaderHeader>();
+                _bootloaderHeader = packet.Data.ToStructure<MIDALORVersion2.BootloaderHeader>();
                 Bootloader = new byte[_bootloaderHeader.BootloaderSize];
                 return request;
 

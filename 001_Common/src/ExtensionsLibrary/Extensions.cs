@@ -34,7 +34,7 @@ namespace ExtensionsLibrary
             return bytes;
         }
 
-        public static T ToStrucure<T>(this IEnumerable<byte> bytes) where T : struct
+        public static T ToStructure<T>(this IEnumerable<byte> bytes) where T : struct
         {
             GCHandle handle = GCHandle.Alloc(bytes.ToArray(), GCHandleType.Pinned);
 

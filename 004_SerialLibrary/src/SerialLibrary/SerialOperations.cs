@@ -298,7 +298,7 @@ public static class SerialOperations
 			}
 		});
 
-		return completeBuffer.ToStrucure<T>();
+		return completeBuffer.ToStructure<T>();
 	}
 
 	/// <summary>

@@ -72,7 +72,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             CRC = 60409 // Hard coded for this packet
                         };
                         var response = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(Port, requestPacket.ToBytes(), PacketTimeout);
-                        var responseStructure = response.Data.ToStrucure<MIDALORVersion2.IDResponse>();
+                        var responseStructure = response.Data.ToStructure<MIDALORVersion2.IDResponse>();
                         if (response.CRC == _CRCLibrary.CRC16Reversed(response.ToBytes().Take(62).ToArray()))
                         {   // Version 2
                             ModelFullName = responseStructure.ModelIDString.ToNullTerminatedString();
@@ -104,7 +104,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (response.CRC == _CRCLibrary.CRC16Reversed(response.ToBytes().Take(62).ToArray()))
                         {   // Version 3
-                            var responseStructure = response.Data.ToStrucure<MIDALORVersion3.IDResponse>();
+                            var responseStructure = response.Data.ToStructure<MIDALORVersion3.IDResponse>();
                             ModelFullName = responseStructure.ModelIDString.ToNullTerminatedString();
                             FirmwareVersion = (responseStructure.AppModelMajorVersion, responseStructure.AppModelMinorVersion);
                             FirmwareHardwareID = responseStructure.AppFirmwareHardwareID;

@@ -371,7 +371,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     MIDALORVersion2.Packet verifyFirmwarePacketResponse = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(connection.Port!, verifyFirmwarePacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                    MIDALORVersion2.VerifyBootloaderResponse verifyFirmwareData = verifyFirmwarePacketResponse.Data.ToStrucure<MIDALORVersion2.VerifyBootloaderResponse>();
+                    MIDALORVersion2.VerifyBootloaderResponse verifyFirmwareData = verifyFirmwarePacketResponse.Data.ToStructure<MIDALORVersion2.VerifyBootloaderResponse>();
 
                     if (verifyFirmwareData.CalcCRC == binaryCRC)
                     {
@@ -521,7 +521,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     MIDALORVersion3.Packet verifyFirmwarePacketResponse = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, verifyFirmwarePacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                    MIDALORVersion3.VerifyBootloaderResponse verifyFirmwareData = verifyFirmwarePacketResponse.Data.ToStrucure<MIDALORVersion3.VerifyBootloaderResponse>();
+                    MIDALORVersion3.VerifyBootloaderResponse verifyFirmwareData = verifyFirmwarePacketResponse.Data.ToStructure<MIDALORVersion3.VerifyBootloaderResponse>();
 
                     if (verifyFirmwareData.CalcCRC == binaryCRC)
                     {
@@ -706,7 +706,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         MIDALORVersion2.Packet endBootloaderPacketResponse = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(connection.Port!, endBootloaderPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                        MIDALORVersion2.VerifyBootloaderResponse endBootloaderData = endBootloaderPacketResponse.Data.ToStrucure<MIDALORVersion2.VerifyBootloaderResponse>();
+                        MIDALORVersion2.VerifyBootloaderResponse endBootloaderData = endBootloaderPacketResponse.Data.ToStructure<MIDALORVersion2.VerifyBootloaderResponse>();
 
                         if (endBootloaderData.CalcCRC == binaryCRC)
                         {
@@ -856,7 +856,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         MIDALORVersion3.Packet endBootloaderPacketResponse = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, endBootloaderPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                        MIDALORVersion3.VerifyBootloaderResponse endBootloaderData = endBootloaderPacketResponse.Data.ToStrucure<MIDALORVersion3.VerifyBootloaderResponse>();
+                        MIDALORVersion3.VerifyBootloaderResponse endBootloaderData = endBootloaderPacketResponse.Data.ToStructure<MIDALORVersion3.VerifyBootloaderResponse>();
 
                         if (endBootloaderData.CalcCRC == binaryCRC)
                         {
