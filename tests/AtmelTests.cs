@@ -15,7 +15,7 @@ public class AtmelTests : IDisposable
     {
         Environment.SetEnvironmentVariable("ATPROGRAM_LOG", _log);
 
-        foreach (string fuses in new[] { "ProgramATSAME54PFuses.hex", "CompleteATSAME54PFuses.hex", "ProgramATSAMED51JFuses.hex", "CompleteATSAMED51JFuses.hex" })
+        foreach (string fuses in new[] { "ProgramATSAME54PFuses.hex", "CompleteATSAME54PFuses.hex", "ProgramATSAMD51JFuses.hex", "CompleteATSAMD51JFuses.hex" })
             TestBinaries.WriteFile("Fuses", fuses, [0]);
 
         foreach (string bootloader in new[] { "E54_2_09.bin", "D51_3_00.bin", "E54_2_10.bin", "D51_2_00.bin" })
@@ -39,7 +39,7 @@ public class AtmelTests : IDisposable
 
     [Theory]
     [InlineData(HardwareID.SAME54, "ATSAME54P20A", "E54_2_10.bin", "ATSAME54P")]
-    [InlineData(HardwareID.SAMD51v2, "ATSAMD51J19A", "D51_3_00.bin", "ATSAMED51J")]
+    [InlineData(HardwareID.SAMD51v2, "ATSAMD51J19A", "D51_3_00.bin", "ATSAMD51J")]
     public void FlashBootloaderProgramsFusesErasesFlashesTheNewestBootloaderAndCompletesFuses(HardwareID hardwareID, string chip, string bootloader, string fuses)
     {
         Environment.SetEnvironmentVariable("ATPROGRAM_CHIP", chip);

@@ -97,9 +97,9 @@ namespace TelteVex.Models
         public void ATMELFlashBootloader(HardwareID hardwareID)
         {
             var bootloaderBinaryDefinition = _fileService.BinariesManifest.BootloaderBinaries
-                .Where(booloader => booloader.HardwareID == hardwareID)
-                .OrderByDescending(booloader => booloader.Version.Item1)
-                .ThenByDescending(booloader => booloader.Version.Item2).First();
+                .Where(bootloader => bootloader.HardwareID == hardwareID)
+                .OrderByDescending(bootloader => bootloader.Version.Item1)
+                .ThenByDescending(bootloader => bootloader.Version.Item2).First();
 
             var chipTypes = PrivateMapHardwareIDToATMELChipTypes(bootloaderBinaryDefinition.HardwareID);
             var chipType = PrivateGetConnectedChip(chipTypes);
@@ -111,13 +111,13 @@ namespace TelteVex.Models
             {
                 case ChipType.ATSAME54P20A:
                 case ChipType.ATSAMC21N18A:
-                    programFusePath = _fileService.ProgramATSMAE54PFusesHexFilePath;
-                    completeFusePath = _fileService.CompleteATSMAE54PFusesHexFilePath;
+                    programFusePath = _fileService.ProgramATSAME54PFusesHexFilePath;
+                    completeFusePath = _fileService.CompleteATSAME54PFusesHexFilePath;
                     break;
                 case ChipType.ATSAMD51J18A:
                 case ChipType.ATSAMD51J19A:
-                    programFusePath = _fileService.ProgramATSAMED51JFusesHexFilePath;
-                    completeFusePath = _fileService.CompleteATSAMED51JFusesHexFilePath;
+                    programFusePath = _fileService.ProgramATSAMD51JFusesHexFilePath;
+                    completeFusePath = _fileService.CompleteATSAMD51JFusesHexFilePath;
                     break;
                 default:
                     throw new Exception("Could find selected chips fuse files");
@@ -161,28 +161,28 @@ namespace TelteVex.Models
 
         private IEnumerable<ChipType> PrivateMapHardwareIDToATMELChipTypes(HardwareID hardwareID)
         {
-            var chipTypesID = new List<ChipType>();
+            var chipTypes = new List<ChipType>();
 
             switch (hardwareID)
             {
                 case HardwareID.SAME54:
                 case HardwareID.SAMD51:
-                    chipTypesID.Add(ChipType.ATSAME54P20A);
+                    chipTypes.Add(ChipType.ATSAME54P20A);
                     break;
                 case HardwareID.SAMC21:
-                    chipTypesID.Add(ChipType.ATSAMC21N18A);
+                    chipTypes.Add(ChipType.ATSAMC21N18A);
                     break;
                 case HardwareID.SAMD51v2:
                 case HardwareID.SAMD51v3:
                 case HardwareID.SAMD51v4:
-                    chipTypesID.Add(ChipType.ATSAMD51J18A);
-                    chipTypesID.Add(ChipType.ATSAMD51J19A);
+                    chipTypes.Add(ChipType.ATSAMD51J18A);
+                    chipTypes.Add(ChipType.ATSAMD51J19A);
                     break;
                 default:
                     throw new Exception("Could not map hardware ID to chip type");
             }
 
-            return chipTypesID;
+            return chipTypes;
         }
     }
 }

@@ -297,7 +297,7 @@ namespace TelteVex.ViewModels
             _model = model;
             ConfigurationMode = _model.BuildType;
 
-            InitalizeAsync();
+            InitializeAsync();
 
             FirmwareVMs = new ObservableCollection<FirmwareBinaryVM>();
             BootloaderVMs = new ObservableCollection<BootloaderBinaryVM>();
@@ -336,7 +336,7 @@ namespace TelteVex.ViewModels
         }
 
         #region Async methods
-        private async void InitalizeAsync()
+        private async void InitializeAsync()
         {
             try
             {
@@ -567,10 +567,10 @@ namespace TelteVex.ViewModels
                 IsOperationInProgress = true;
                 MIDALORConnectionData connectionData = await _model.GetConnectionData();
                 BootloaderBinaryDefinition bootloader = _fileService.BinariesManifest.BootloaderBinaries
-                    .Where(firmware => firmware.ModelID == connectionData.BootloaderModelID)
-                    .Where(firmware => firmware.HardwareID == connectionData.BootloaderHardwareID)
-                    .OrderByDescending(firmware => firmware.Version.Major)
-                    .ThenByDescending(firmware => firmware.Version.Minor)
+                    .Where(bootloader => bootloader.ModelID == connectionData.BootloaderModelID)
+                    .Where(bootloader => bootloader.HardwareID == connectionData.BootloaderHardwareID)
+                    .OrderByDescending(bootloader => bootloader.Version.Major)
+                    .ThenByDescending(bootloader => bootloader.Version.Minor)
                     .First();
                 if (ConfigurationMode != Configuration.Release || _viewService.ShowView(new FlashWarningFormVM()))
                 {
@@ -730,10 +730,10 @@ namespace TelteVex.ViewModels
                     MIDALORConnectionData connectionData = await _model.GetConnectionData();
                     
                     BootloaderBinaryDefinition bootloader = _fileService.BinariesManifest.BootloaderBinaries
-                    .Where(firmware => firmware.ModelID == connectionData.BootloaderModelID)
-                    .Where(firmware => firmware.HardwareID == connectionData.BootloaderHardwareID)
-                    .OrderByDescending(firmware => firmware.Version.Major)
-                    .ThenByDescending(firmware => firmware.Version.Minor)
+                    .Where(bootloader => bootloader.ModelID == connectionData.BootloaderModelID)
+                    .Where(bootloader => bootloader.HardwareID == connectionData.BootloaderHardwareID)
+                    .OrderByDescending(bootloader => bootloader.Version.Major)
+                    .ThenByDescending(bootloader => bootloader.Version.Minor)
                     .First();
                     await _model.WriteBootloader(bootloader, progressReporter);
                     MessageBox.Show("The board was successfully programed", "Program Board Success");
@@ -788,7 +788,7 @@ namespace TelteVex.ViewModels
         {
             try
             {
-                _isDarkMode = !_isDarkMode!;
+                _isDarkMode = !_isDarkMode;
                 SetTheme();
             }
             catch (Exception ex)

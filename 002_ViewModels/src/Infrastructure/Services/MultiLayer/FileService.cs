@@ -18,10 +18,10 @@ namespace TelteVex.Infrastructure.Services.MultiLayer
 
         public BinariesManifestDefinition BinariesManifest { get; private set; } = new();
 
-        public string ProgramATSMAE54PFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "ProgramATSAME54PFuses.hex");
-        public string CompleteATSMAE54PFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "CompleteATSAME54PFuses.hex");
-        public string ProgramATSAMED51JFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "ProgramATSAMED51JFuses.hex");
-        public string CompleteATSAMED51JFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "CompleteATSAMED51JFuses.hex");
+        public string ProgramATSAME54PFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "ProgramATSAME54PFuses.hex");
+        public string CompleteATSAME54PFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "CompleteATSAME54PFuses.hex");
+        public string ProgramATSAMD51JFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "ProgramATSAMD51JFuses.hex");
+        public string CompleteATSAMD51JFusesHexFilePath => Path.Combine(_binariesDirectory, "Fuses", "CompleteATSAMD51JFuses.hex");
 
         public string UserGuideFilePath => Path.Combine(AppContext.BaseDirectory, "UserGuide.md");
 
