@@ -57,7 +57,7 @@ namespace ProtocolsLibrary.MIDALOR
             public byte BootloaderModelMajorVer;        // 16
             public byte BootloaderModelMinorVer;        // 17
 
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = ModelIDLength)]
             public byte[] ModelIDString;
 
 
@@ -83,7 +83,7 @@ namespace ProtocolsLibrary.MIDALOR
                 BootloaderModelMajorVer = 0;
                 BootloaderModelMinorVer = 0;
 
-                ModelIDString = new byte[16];
+                ModelIDString = new byte[ModelIDLength];
             }
         }
 

@@ -20,7 +20,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
         internal bool IsValid { get; set; }
         internal ISerialPort Port { get; private set; }
         private readonly List<ISerialPort> _serialPorts;
-        private readonly int _BAUDRate = 115200;
+        private readonly int _baudRate = 115200;
         private readonly CRCOperations _CRCLibrary;
         internal MIDALORConnection(CRCOperations crcLibrary)
         {
@@ -34,21 +34,19 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
             {
                 return await SerialOperations.RunIO(async () =>
                 {
-                    byte[] responsePacket = Array.Empty<byte>();
-
                     // Version check step 1
                     List<byte> request = new(new byte[62]);
                     byte[] reqCRCBytes = BitConverter.GetBytes(_CRCLibrary.CRC16Reversed(request.ToArray()));
                     request.AddRange(reqCRCBytes);
 
-                    responsePacket = await SerialOperations.SendReceive(Port, request.ToArray(), PacketTimeout);
+                    byte[] responsePacket = await SerialOperations.SendReceive(Port, request.ToArray(), PacketTimeout);
                     List<byte> fullResponse;
                     if (responsePacket.Length == 64)
                     {   // Versions 2 and 3 only
                         fullResponse = responsePacket.ToList();
                         var responseCrc = BitConverter.ToUInt16(fullResponse.Skip(62).Take(2).ToArray());
-                        var responseCrcC = _CRCLibrary.CRC16Reversed(fullResponse.Take(62).ToArray());
-                        if (responseCrc == responseCrcC)
+                        var calculatedResponseCrc = _CRCLibrary.CRC16Reversed(fullResponse.Take(62).ToArray());
+                        if (responseCrc == calculatedResponseCrc)
                         {
                             ProtocolVersion = fullResponse.Skip(1).Take(1).Single(); // Version 2/3
                         }
@@ -63,12 +61,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     }
 
                     // Version check step 2
-                    if (ProtocolVersion == 2)
+                    if (ProtocolVersion == MIDALORVersion2.ProtocolVersion)
                     {
                         var requestPacket = new MIDALORVersion2.Packet()
                         {
                             PacketType = PacketType.IDRequestPacket,
-                            ProtocolVersion = 2,
+                            ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                             CRC = 60409 // Hard coded for this packet
                         };
                         var response = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(Port, requestPacket.ToBytes(), PacketTimeout);
@@ -91,12 +89,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             throw new Exception("Full packet not received or no packet at all");
                         }
                     }
-                    else if (ProtocolVersion == 3)
+                    else if (ProtocolVersion == MIDALORVersion3.ProtocolVersion)
                     {
                         var requestPacket = new MIDALORVersion3.Packet()
                         {
                             PacketType = PacketType.IDRequestPacket,
-                            ProtocolVersion = 3,
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                             Data = new byte[60],
                             CRC = 11012 // Hard coded for this packet
                         };
@@ -157,7 +155,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         foreach (var pid in PIDs)
                         {
-                            _serialPorts.AddRange(SerialOperations.GetSerialPorts(pid, _BAUDRate));
+                            _serialPorts.AddRange(SerialOperations.GetSerialPorts(pid, _baudRate));
                         }
 
                         Port = _serialPorts.FirstOrDefault();

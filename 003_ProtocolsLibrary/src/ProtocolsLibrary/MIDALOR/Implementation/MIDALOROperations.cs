@@ -24,9 +24,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
         {
             MIDALORConnection connection = await InternalCreateConnection();
 
-            MIDALORConnectionData connectionData = new MIDALORConnectionData(connection);
-
-            return connectionData;
+            return new MIDALORConnectionData(connection);
         }
 
         #endregion Get Collections Functions
@@ -95,7 +93,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
             {
                 await SerialOperations.RunIO(async () =>
                 {
-                    if (connection.ProtocolVersion == 2)
+                    if (connection.ProtocolVersion == MIDALORVersion2.ProtocolVersion)
                     {
                         if (connection.RunningBinaryType != BinaryType.FirmwareAppCode)
                         {
@@ -103,7 +101,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             MIDALORVersion2.Packet rebootPacket = new MIDALORVersion2.Packet
                             {
                                 PacketType = PacketType.FirmwareReboot,
-                                ProtocolVersion = 2,
+                                ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                                 Data = new byte[60],
                                 CRC = 61178
                             };
@@ -111,12 +109,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             await SerialOperations.Send(connection.Port!, rebootPacket.ToBytes(), millisecondsTimeout);
                         }
                     }
-                    else if (connection.ProtocolVersion == 3 && connection.RunningBinaryType != BinaryType.FirmwareAppCode)
+                    else if (connection.ProtocolVersion == MIDALORVersion3.ProtocolVersion && connection.RunningBinaryType != BinaryType.FirmwareAppCode)
                     {
                         MIDALORVersion3.Packet rebootPacket = new MIDALORVersion3.Packet
                         {
                             PacketType = PacketType.FirmwareReboot,
-                            ProtocolVersion = 3,
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                             Data = new byte[60],
                             CRC = 11783
                         };
@@ -154,7 +152,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
             {
                 await SerialOperations.RunIO(async () =>
                 {
-                    if (connection.ProtocolVersion == 2)
+                    if (connection.ProtocolVersion == MIDALORVersion2.ProtocolVersion)
                     {
                         if (connection.RunningBinaryType != BinaryType.Bootloader)
                         {
@@ -162,7 +160,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             MIDALORVersion2.Packet rebootPacket = new MIDALORVersion2.Packet
                             {
                                 PacketType = PacketType.BootloaderReboot,
-                                ProtocolVersion = 2,
+                                ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                                 Data = new byte[60],
                                 CRC = 43512,
                             };
@@ -170,12 +168,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                             await SerialOperations.Send(connection.Port!, rebootPacket.ToBytes(), millisecondsTimeout);
                         }
                     }
-                    else if (connection.ProtocolVersion == 3 && connection.RunningBinaryType != BinaryType.Bootloader)
+                    else if (connection.ProtocolVersion == MIDALORVersion3.ProtocolVersion && connection.RunningBinaryType != BinaryType.Bootloader)
                     {
                         MIDALORVersion3.Packet rebootPacket = new MIDALORVersion3.Packet
                         {
                             PacketType = PacketType.BootloaderReboot,
-                            ProtocolVersion = 3,
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                             Data = new byte[60],
                             CRC = 26885,
                         };
@@ -229,19 +227,19 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                 int totalProgressSteps = 10 + flashSize / binaryBytesPerPacket + 2;
                 if (progressReporter != null)
                 {
-                    progressReporter.Total = Convert.ToDouble(totalProgressSteps);
+                    progressReporter.Total = totalProgressSteps;
                 }
 
                 progressReporter?.Report("Starting Write", 0);
 
-                if (connection.ProtocolVersion == 2)
+                if (connection.ProtocolVersion == MIDALORVersion2.ProtocolVersion)
                 {
                     #region Send Flash Definitions Data
 
                     MIDALORVersion2.Packet firmwareHeaderPacket = new MIDALORVersion2.Packet()
                     {
                         PacketType = PacketType.WriteAppDef,
-                        ProtocolVersion = 2
+                        ProtocolVersion = MIDALORVersion2.ProtocolVersion
                     };
 
                     MIDALORVersion2.FirmwareHeader firmwareHeader = new MIDALORVersion2.FirmwareHeader()
@@ -279,7 +277,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     MIDALORVersion2.Packet eraseFlashPacket = new MIDALORVersion2.Packet
                     {
                         PacketType = PacketType.EraseApp,
-                        ProtocolVersion = 2,
+                        ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                     };
 
                     eraseFlashPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(eraseFlashPacket.ToBytes().Take(62).ToArray());
@@ -302,7 +300,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     if (flashSize % binaryBytesPerPacket > 0)
                     {
-                        lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                        lastPacketSize = flashSize % binaryBytesPerPacket;
                         totalPackets++;
                     }
 
@@ -310,7 +308,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     MIDALORVersion2.Packet writeToFlashPacket = new MIDALORVersion2.Packet
                     {
                         PacketType = PacketType.WriteFlashBuf,
-                        ProtocolVersion = 2,
+                        ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                         CRC = 0
                     };
 
@@ -359,12 +357,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     #region Verify & Protect Written Flash Memory
 
-                    progressReporter?.Report("Verifying Firmware", 8 + Convert.ToDouble(totalPackets));
+                    progressReporter?.Report("Verifying Firmware", 8 + totalPackets);
 
                     MIDALORVersion2.Packet verifyFirmwarePacket = new MIDALORVersion2.Packet
                     {
                         PacketType = PacketType.VerifyApp,
-                        ProtocolVersion = 2,
+                        ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                     };
 
                     verifyFirmwarePacket.CRC = _CRCOperationsLibrary.CRC16Reversed(verifyFirmwarePacket.ToBytes().Take(62).ToArray());
@@ -375,7 +373,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     if (verifyFirmwareData.CalcCRC == binaryCRC)
                     {
-                        progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                        progressReporter?.Report("Flash Complete", 9 + totalPackets);
                     }
                     else
                     {
@@ -384,14 +382,14 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     #endregion Verify & Protect Written Flash Memory
                 }
 
-                if (connection.ProtocolVersion == 3)
+                if (connection.ProtocolVersion == MIDALORVersion3.ProtocolVersion)
                 {
                     #region Send Flash Definitions Data
 
                     MIDALORVersion3.Packet firmwareHeaderPacket = new MIDALORVersion3.Packet()
                     {
                         PacketType = PacketType.WriteAppDef,
-                        ProtocolVersion = 3
+                        ProtocolVersion = MIDALORVersion3.ProtocolVersion
                     };
 
                     MIDALORVersion3.FirmwareHeader firmwareHeader = new MIDALORVersion3.FirmwareHeader()
@@ -429,7 +427,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     MIDALORVersion3.Packet eraseFlashPacket = new MIDALORVersion3.Packet
                     {
                         PacketType = PacketType.EraseApp,
-                        ProtocolVersion = 3,
+                        ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                     };
 
                     eraseFlashPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(eraseFlashPacket.ToBytes().Take(62).ToArray());
@@ -452,7 +450,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     if (flashSize % binaryBytesPerPacket > 0)
                     {
-                        lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                        lastPacketSize = flashSize % binaryBytesPerPacket;
                         totalPackets++;
                     }
 
@@ -460,7 +458,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     MIDALORVersion3.Packet writeToFlashPacket = new MIDALORVersion3.Packet
                     {
                         PacketType = PacketType.WriteFlashBuf,
-                        ProtocolVersion = 3,
+                        ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                         CRC = 0
                     };
 
@@ -509,12 +507,12 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     #region Verify & Protect Written Flash Memory
 
-                    progressReporter?.Report("Verifying Firmware", 8 + Convert.ToDouble(totalPackets));
+                    progressReporter?.Report("Verifying Firmware", 8 + totalPackets);
 
                     MIDALORVersion3.Packet verifyFirmwarePacket = new MIDALORVersion3.Packet
                     {
                         PacketType = PacketType.VerifyApp,
-                        ProtocolVersion = 3,
+                        ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                     };
 
                     verifyFirmwarePacket.CRC = _CRCOperationsLibrary.CRC16Reversed(verifyFirmwarePacket.ToBytes().Take(62).ToArray());
@@ -525,7 +523,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                     if (verifyFirmwareData.CalcCRC == binaryCRC)
                     {
-                        progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                        progressReporter?.Report("Flash Complete", 9 + totalPackets);
                     }
                     else
                     {
@@ -563,26 +561,26 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                     int totalProgressSteps = 8 + flashSize / binaryBytesPerPacket + 1;
                     if (progressReporter != null)
                     {
-                        progressReporter.Total = Convert.ToDouble(totalProgressSteps);
+                        progressReporter.Total = totalProgressSteps;
                     }
 
                     progressReporter?.Report("Starting Write", 0);
 
                     #endregion Data Initialization
 
-                    if (connection.ProtocolVersion == 2)
+                    if (connection.ProtocolVersion == MIDALORVersion2.ProtocolVersion)
                     {
                         #region Send Bootloader Definitions Data
 
-                        MIDALORVersion2.Packet writeBootloaderloaderDefPacket = new MIDALORVersion2.Packet()
+                        MIDALORVersion2.Packet bootloaderHeaderPacket = new MIDALORVersion2.Packet()
                         {
                             PacketType = PacketType.WriteBootloaderDef,
-                            ProtocolVersion = 2
+                            ProtocolVersion = MIDALORVersion2.ProtocolVersion
                         };
 
                         MIDALORVersion2.BootloaderHeader bootloaderHeader = new MIDALORVersion2.BootloaderHeader()
                         {
-                            HeaderVersion = 1,
+                            HeaderVersion = MIDALORVersion2.BootloaderHeaderVersion,
                             Future1 = 0,
                             Future2 = 0,
                             Future3 = 0,
@@ -594,15 +592,15 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         bootloaderHeader.HeaderCRC = _CRCOperationsLibrary.CRC16Reversed(bootloaderHeader.ToBytes().Take(14).ToArray());
 
-                        bootloaderHeader.ToBytes().CopyTo(writeBootloaderloaderDefPacket.Data, 0);
+                        bootloaderHeader.ToBytes().CopyTo(bootloaderHeaderPacket.Data, 0);
 
-                        writeBootloaderloaderDefPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(writeBootloaderloaderDefPacket.ToBytes().Take(62).ToArray());
+                        bootloaderHeaderPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(bootloaderHeaderPacket.ToBytes().Take(62).ToArray());
 
                         progressReporter?.Report("Writing Header", 3);
 
-                        MIDALORVersion2.Packet writeBootloaderDefPacket = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(connection.Port!, writeBootloaderloaderDefPacket.ToBytes(), MIDALORConnection.PacketTimeout);
+                        MIDALORVersion2.Packet writeBootloaderDefPacket = await SerialOperations.SendReceive<MIDALORVersion2.Packet>(connection.Port!, bootloaderHeaderPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                        if (writeBootloaderDefPacket.CRC != writeBootloaderloaderDefPacket.CRC)
+                        if (writeBootloaderDefPacket.CRC != bootloaderHeaderPacket.CRC)
                         {
                             throw new Exception("Header sent did not match header received");
                         }
@@ -616,7 +614,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         MIDALORVersion2.Packet eraseFlashPacket = new MIDALORVersion2.Packet
                         {
                             PacketType = PacketType.BeginBootloaderUpdate,
-                            ProtocolVersion = 2,
+                            ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                         };
 
                         eraseFlashPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(eraseFlashPacket.ToBytes().Take(62).ToArray());
@@ -639,14 +637,14 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (flashSize % binaryBytesPerPacket > 0)
                         {
-                            lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                            lastPacketSize = flashSize % binaryBytesPerPacket;
                             totalPackets++;
                         }
 
                         MIDALORVersion2.Packet writeToFlashPacket = new MIDALORVersion2.Packet
                         {
                             PacketType = PacketType.WriteFlashBuf,
-                            ProtocolVersion = 2,
+                            ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                             CRC = 0
                         };
 
@@ -688,7 +686,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                             await SerialOperations.Send(connection.Port!, writeToFlashPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                            progressReporter?.Report("Writing binary to flash", 6 + Convert.ToDouble(packetNumber));
+                            progressReporter?.Report("Writing binary to flash", 6 + packetNumber);
                         }
 
                         #endregion Write Binary to Flash
@@ -698,7 +696,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         MIDALORVersion2.Packet endBootloaderPacket = new MIDALORVersion2.Packet
                         {
                             PacketType = PacketType.EndBootloaderUpdate,
-                            ProtocolVersion = 2,
+                            ProtocolVersion = MIDALORVersion2.ProtocolVersion,
                             CRC = 0
                         };
 
@@ -710,7 +708,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (endBootloaderData.CalcCRC == binaryCRC)
                         {
-                            progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                            progressReporter?.Report("Flash Complete", 9 + totalPackets);
                         }
                         else
                         {
@@ -720,19 +718,19 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         #endregion Verify & Protect Written Flash Memory
                     }
 
-                    if (connection.ProtocolVersion == 3)
+                    if (connection.ProtocolVersion == MIDALORVersion3.ProtocolVersion)
                     {
                         #region Send Bootloader Definitions Data
 
-                        MIDALORVersion3.Packet writeBootloaderloaderDefPacket = new MIDALORVersion3.Packet()
+                        MIDALORVersion3.Packet bootloaderHeaderPacket = new MIDALORVersion3.Packet()
                         {
                             PacketType = PacketType.WriteBootloaderDef,
-                            ProtocolVersion = 3
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion
                         };
 
                         MIDALORVersion3.BootloaderHeader bootloaderHeader = new MIDALORVersion3.BootloaderHeader()
                         {
-                            HeaderVersion = 1,
+                            HeaderVersion = MIDALORVersion3.BootloaderHeaderVersion,
                             Future1 = 0,
                             Future2 = 0,
                             Future3 = 0,
@@ -744,15 +742,15 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         bootloaderHeader.HeaderCRC = _CRCOperationsLibrary.CRC16Reversed(bootloaderHeader.ToBytes().Take(14).ToArray());
 
-                        bootloaderHeader.ToBytes().CopyTo(writeBootloaderloaderDefPacket.Data, 0);
+                        bootloaderHeader.ToBytes().CopyTo(bootloaderHeaderPacket.Data, 0);
 
-                        writeBootloaderloaderDefPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(writeBootloaderloaderDefPacket.ToBytes().Take(62).ToArray());
+                        bootloaderHeaderPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(bootloaderHeaderPacket.ToBytes().Take(62).ToArray());
 
                         progressReporter?.Report("Writing Header", 3);
 
-                        MIDALORVersion3.Packet writeBootloaderDefPacket = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, writeBootloaderloaderDefPacket.ToBytes(), MIDALORConnection.PacketTimeout);
+                        MIDALORVersion3.Packet writeBootloaderDefPacket = await SerialOperations.SendReceive<MIDALORVersion3.Packet>(connection.Port!, bootloaderHeaderPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                        if (writeBootloaderDefPacket.CRC != writeBootloaderloaderDefPacket.CRC)
+                        if (writeBootloaderDefPacket.CRC != bootloaderHeaderPacket.CRC)
                         {
                             throw new Exception("Header sent did not match header received");
                         }
@@ -766,7 +764,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         MIDALORVersion3.Packet eraseFlashPacket = new MIDALORVersion3.Packet
                         {
                             PacketType = PacketType.BeginBootloaderUpdate,
-                            ProtocolVersion = 3,
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                         };
 
                         eraseFlashPacket.CRC = _CRCOperationsLibrary.CRC16Reversed(eraseFlashPacket.ToBytes().Take(62).ToArray());
@@ -789,14 +787,14 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (flashSize % binaryBytesPerPacket > 0)
                         {
-                            lastPacketSize = Convert.ToInt32(flashSize % binaryBytesPerPacket);
+                            lastPacketSize = flashSize % binaryBytesPerPacket;
                             totalPackets++;
                         }
 
                         MIDALORVersion3.Packet writeToFlashPacket = new MIDALORVersion3.Packet
                         {
                             PacketType = PacketType.WriteFlashBuf,
-                            ProtocolVersion = 3,
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                             CRC = 0
                         };
 
@@ -838,7 +836,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                             await SerialOperations.Send(connection.Port!, writeToFlashPacket.ToBytes(), MIDALORConnection.PacketTimeout);
 
-                            progressReporter?.Report("Writing binary to flash", 6 + Convert.ToDouble(packetNumber));
+                            progressReporter?.Report("Writing binary to flash", 6 + packetNumber);
                         }
 
                         #endregion Write Binary to Flash
@@ -848,7 +846,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
                         MIDALORVersion3.Packet endBootloaderPacket = new MIDALORVersion3.Packet
                         {
                             PacketType = PacketType.EndBootloaderUpdate,
-                            ProtocolVersion = 3,
+                            ProtocolVersion = MIDALORVersion3.ProtocolVersion,
                             CRC = 0
                         };
 
@@ -860,7 +858,7 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
                         if (endBootloaderData.CalcCRC == binaryCRC)
                         {
-                            progressReporter?.Report("Flash Complete", 9 + Convert.ToDouble(totalPackets));
+                            progressReporter?.Report("Flash Complete", 9 + totalPackets);
                         }
                         else
                         {
@@ -883,16 +881,16 @@ namespace ProtocolsLibrary.MIDALOR.Implementation
 
             try
             {
-                bool successFullyRequeriedPorts = await connection.RequeryPorts(isBlocking);
+                bool successfullyRequeriedPorts = await connection.RequeryPorts(isBlocking);
 
                 bool successfullyPopulatedConnectionInfo = false;
 
-                if (successFullyRequeriedPorts)
+                if (successfullyRequeriedPorts)
                 {
                     successfullyPopulatedConnectionInfo = await connection.GetConnectionInfoAsync(isBlocking);
                 }
 
-                connection.IsValid = successFullyRequeriedPorts && successfullyPopulatedConnectionInfo;
+                connection.IsValid = successfullyRequeriedPorts && successfullyPopulatedConnectionInfo;
             }
             catch
             {
