@@ -9,7 +9,7 @@ namespace AtmelAPI
     {
         public static void ProgramFuses(string fusesFilePath, Tool tool, Interface physicalInterface, ChipType chipType, Format format, int hexOffset) 
         {
-            int exitCode = ProcessLibrary.SimulateCMDCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} program --format {format.GetDescription()} -o 0x{hexOffset} -f \"{fusesFilePath}\" -fs");
+            int exitCode = ProcessLibrary.RunCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} program --format {format.GetDescription()} -o 0x{hexOffset} -f \"{fusesFilePath}\" -fs");
 
             if (exitCode != 0)
             {
@@ -19,7 +19,7 @@ namespace AtmelAPI
 
         public static void FlashBinary(string binaryFilePath, Tool tool, Interface physicalInterface, ChipType chipType, Format format, int hexOffset = 0)
         {
-            int exitCode = ProcessLibrary.SimulateCMDCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} program --format {format.GetDescription()} -o 0x{hexOffset} -f \"{binaryFilePath}\"");
+            int exitCode = ProcessLibrary.RunCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} program --format {format.GetDescription()} -o 0x{hexOffset} -f \"{binaryFilePath}\"");
 
             if (exitCode != 0)
             {
@@ -29,7 +29,7 @@ namespace AtmelAPI
 
         public static void EraseChip(Tool tool, Interface physicalInterface, ChipType chipType) 
         {
-            int exitCode = ProcessLibrary.SimulateCMDCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} chiperase");
+            int exitCode = ProcessLibrary.RunCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} chiperase");
 
             if (exitCode != 0)
             {
@@ -39,7 +39,7 @@ namespace AtmelAPI
 
         public static bool IsConnectedToChipType(Tool tool, Interface physicalInterface, ChipType chipType) 
         {
-            int exitCode = ProcessLibrary.SimulateCMDCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} info");
+            int exitCode = ProcessLibrary.RunCommand(FileHandler.AtmelExecutablePath, $"-t {tool.GetDescription()} -i {physicalInterface.GetDescription()} -d {chipType.GetDescription()} info");
 
             return exitCode == 0;            
         }

@@ -4,7 +4,7 @@ namespace AtmelAPI
 {
     internal static class ProcessLibrary
     {
-        internal static int SimulateCMDCommand(string executablePath, string arguments)
+        internal static int RunCommand(string executablePath, string arguments)
         {
             ProcessStartInfo processStartInfo = new ProcessStartInfo(
                 executablePath,

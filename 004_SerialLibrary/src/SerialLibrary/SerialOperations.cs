@@ -137,11 +137,11 @@ public static class SerialOperations
 		{
 			try
 			{
-				var pnp_PID = Regex.Match(device["PNPDeviceID"]?.ToString() ?? string.Empty, @"PID_([^\\]+)");
+				var pidMatch = Regex.Match(device["PNPDeviceID"]?.ToString() ?? string.Empty, @"PID_([^\\]+)");
 
-				if (pnp_PID.Success)
+				if (pidMatch.Success)
 				{
-					string matchingPid = pnp_PID.Groups[1].Value;
+					string matchingPid = pidMatch.Groups[1].Value;
 
 					if (matchingPid == pid)
 					{
@@ -189,11 +189,11 @@ public static class SerialOperations
 		{
 			using (device)
 			{
-				var pnp_PID = Regex.Match(device["PNPDeviceID"]?.ToString() ?? string.Empty, @"PID_([^\\]+)");
+				var pidMatch = Regex.Match(device["PNPDeviceID"]?.ToString() ?? string.Empty, @"PID_([^\\]+)");
 
-				if (pnp_PID.Success)
+				if (pidMatch.Success)
 				{
-					string matchingPid = pnp_PID.Groups[1].Value;
+					string matchingPid = pidMatch.Groups[1].Value;
 
 					if (matchingPid == pid)
 					{
@@ -438,12 +438,7 @@ public static class SerialOperations
 
 	private static bool IsPortValid(ISerialPort port)
 	{
-		var portIsValid = false;
-
-		if (port != null)
-			portIsValid = true;
-
-		return portIsValid;
+		return port != null;
 	}
 }
 
